@@ -377,7 +377,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                 _logger.Error($"Error in reading token to get User Details : " + ex.Message);
             }
             // Null signals an unreadable token or a missing claim to the caller.
-            return Task.FromResult(value: (CustomerContact)null);
+            return Task.FromResult((CustomerContact)null);
         }
 
         /// <summary>

@@ -35,12 +35,12 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
         /// <summary>
         /// Returns the central data store handle
         /// </summary>
-        public ICentralDataStore CentralDataStore => _pluginResolver.GetInternalPlugin(DomainModel.MyAccount.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
+        public ICentralDataStore CentralDataStore => _pluginResolver.GetInternalPlugin(MyAccount.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
 
         /// <summary>
         /// Gets the registration management object
         /// </summary>
-        public IRegistrationManager Registration => _pluginResolver.GetInternalPlugin(DomainModel.MyAccount.Agent, typeof(IRegistrationManager)) as IRegistrationManager;
+        public IRegistrationManager Registration => _pluginResolver.GetInternalPlugin(MyAccount.Agent, typeof(IRegistrationManager)) as IRegistrationManager;
 
         /// <summary>
         /// Constructor to initialize Authentication Helper
@@ -236,7 +236,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                 {
                     _logger.Debug("Fetching details from OpenId Configuration");
                     IConfigurationManager<OpenIdConnectConfiguration> configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(this._urlRegistry.MyAccountOpenIdConfigurationUrl, new OpenIdConnectConfigurationRetriever(), new HttpDocumentRetriever());
-                    discoveryDocument = configurationManager.GetConfigurationAsync().GetAsyncResult();
+                    discoveryDocument = configurationManager.GetConfigurationAsync(CancellationToken.None).GetAsyncResult();
                     // The check time is written only after the fetch returns, so a failed fetch
                     // leaves the old time in place and the next call tries again.
                     CentralDataStore.SaveAppSettingValueAsync(EAppSetting.LastDnsResponseChecked, DateTime.Now.ToUnixTimeStamp().ToString()).GetAsyncResult();
