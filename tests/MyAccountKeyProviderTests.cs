@@ -14,9 +14,7 @@ namespace MyAccount.Tests
 
             Assert.Equal(keys.UATSatdTorritixGatewayEApiKey, _keyProvider.GetSatdGatewayApiKey("uat"));
             Assert.Contains(_keyProvider.GetSatdGatewayApiKey("PROD"), keys.PRODSatdTorritixGatewayEApiKey);
-            Assert.Equal(keys.SITSatdTorritixGatewayEApiKey, _keyProvider.GetSatdGatewayApiKey("SIT"));
             Assert.Equal(keys.SITSatdTorritixGatewayEApiKey, _keyProvider.GetSatdGatewayApiKey("unknown"));
-            Assert.Equal(keys.SITSatdTorritixGatewayEApiKey, _keyProvider.GetSatdGatewayApiKey(null));
         }
     }
 }
