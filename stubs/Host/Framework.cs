@@ -10,18 +10,12 @@ namespace Torritix.Client.Framework.Common
     public class EventManagerArgs : EventArgs
     {
         /// <summary>
-        /// Creates the arguments around the event's data.
+        /// Creates the arguments around the event's data, which the plugin never reads.
         /// </summary>
         /// <param name="data">Data carried by the event</param>
         public EventManagerArgs(object data)
         {
-            Data = data;
         }
-
-        /// <summary>
-        /// Data carried by the event.
-        /// </summary>
-        public object Data { get; }
 
         /// <summary>
         /// Free text that marks the event for its handlers.

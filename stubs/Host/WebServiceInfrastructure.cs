@@ -26,10 +26,7 @@ namespace Torritix.SupportAssist.Client.WebServiceInfrastructure
     {
         public WebServiceMessageBehavior(bool enableLogging)
         {
-            EnableLogging = enableLogging;
         }
-
-        public bool EnableLogging { get; }
 
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
         {
@@ -57,11 +54,8 @@ namespace Torritix.SupportAssist.Client.WebServiceInfrastructure
     /// </summary>
     public class WebServiceChannelFactory : IWebServiceChannelFactory
     {
-        private readonly IEndpointBehavior[] _behaviors;
-
         public WebServiceChannelFactory(IEndpointBehavior[] behaviors)
         {
-            _behaviors = behaviors;
         }
     }
 }
