@@ -29,7 +29,7 @@ namespace Example
         {
             if (args.Length != 4 || !Enum.TryParse(args[0], true, out EProjectType subClientType))
             {
-                Console.Error.WriteLine(Usage);
+                Console.WriteLine(Usage);
                 return 2;
             }
 
