@@ -122,7 +122,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                     }
                 };
 
-                HttpClient httpClient = new HttpClient(handler);
+                using HttpClient httpClient = new HttpClient(handler);
 
                 // Fetching the refresh token.
                 MyAccountDetails myAccountDetails = CentralDataStore.GetMyAccountDetailsAsync().GetAsyncResult();
@@ -141,7 +141,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                     new KeyValuePair<string, string>("code_verifier", nonce),
                     new KeyValuePair<string, string>("token", myAccountDetails.RefereshToken)
                 });
-                HttpResponseMessage result = httpClient.PostAsync(myAccountTokenUrl, content).GetAsyncResult();
+                using HttpResponseMessage result = httpClient.PostAsync(myAccountTokenUrl, content).GetAsyncResult();
                 // Only a 200 response counts as a successful logout; any other status returns
                 // false.
                 if (result != null && result.StatusCode == HttpStatusCode.OK)

@@ -347,7 +347,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                 handler.ServerCertificateCustomValidationCallback +=
                     (sender, certificate, chain, sslPolicyErrors) =>
                         _certificateUtility.ValidateUrlCertificate(certificate, sslPolicyErrors);
-                var client = new HttpClient(handler);
+                using var client = new HttpClient(handler);
                 var uri = new Uri(_url);
                 client.BaseAddress = uri;
                 client.DefaultRequestHeaders.Clear();
@@ -360,7 +360,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                 // The content type is replaced with the exact value "text/xml; charset=utf-8"
                 // after the StringContent is built.
                 message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("text/xml; charset=utf-8");
-                var response = client.SendAsync(message).ConfigureAwait(false).GetAwaiter().GetResult();
+                using var response = client.SendAsync(message).ConfigureAwait(false).GetAwaiter().GetResult();
                 // A non-success status throws HttpRequestException, and the caller catches it.
                 response.EnsureSuccessStatusCode();
                 return response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();

@@ -225,7 +225,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
         /// </summary>
         public CertificateAttributes? ReadCertificateAttributes(string certificatePath)
         {
-            X509Certificate2? certificate = ReadCertificate(certificatePath);
+            using X509Certificate2? certificate = ReadCertificate(certificatePath);
 
             if (certificate == null)
             {
@@ -301,7 +301,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
         {
             _logger.Info("Getting Certificate Attributes from base64EncodedContent.");
 
-            X509Certificate2? certificate = ReadCertificateContent(base64EncodedContent);
+            using X509Certificate2? certificate = ReadCertificateContent(base64EncodedContent);
 
             if (certificate == null)
             {
