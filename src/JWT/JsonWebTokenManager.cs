@@ -26,7 +26,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
         /// This is resolved from the plugin resolver on every access, so each call can return a
         /// different store instance.
         /// </summary>
-        private ICentralDataStore CentralDataStore => _pluginResolver.GetInternalPlugin(global::Torritix.SupportAssist.Client.Plugin.MyAccount.MyAccount.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
+        private ICentralDataStore CentralDataStore => _pluginResolver.GetInternalPlugin(MyAccount.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
 
         /// <summary>
         /// Constructor 

@@ -27,7 +27,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
         private readonly IMyAccountUrlRegistry _urlRegistry;
         private readonly IMyAccountKeyProvider _keyProvider;
         private readonly ICertificateUtility _certificateUtility;
-        private ICentralDataStore CentralDataStore => _pluginResolver.GetInternalPlugin(global::Torritix.SupportAssist.Client.Plugin.MyAccount.MyAccount.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
+        private ICentralDataStore CentralDataStore => _pluginResolver.GetInternalPlugin(MyAccount.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
 
         /// <summary>
         /// Constructor 
@@ -253,7 +253,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
             {
                 _logger.Warning($"Error Code 4020 got while trying to fetch public certificate. Device has been deactivated. Raising {ECentralDataStoreEvents.DeviceDeregistered} event.");
 
-                global::Torritix.SupportAssist.Client.Plugin.MyAccount.MyAccount.Agent.RaiseEvent(
+                MyAccount.Agent.RaiseEvent(
                     ECentralDataStoreEvents.DeviceDeregistered.ToString(), this,
                     new EventManagerArgs(null) { Tag = "DeviceDeactivated" }, false);
             }
