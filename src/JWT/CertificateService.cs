@@ -332,7 +332,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
         private void HandleDeviceDeactivatedError(string errorCode)
         {
             //Check for device deactivated scenario
-            if (errorCode.EqualsIgnoreCase("4020"))
+            if (errorCode.EqualsIgnoreCase(JwtConstants.DeviceDeactivatedErrorCode))
             {
                 _logger.Warning($"Error Code 4020 got while trying to fetch public certificate. Device has been deactivated. Raising {ECentralDataStoreEvents.DeviceIsDeactivated} event.");
                 MyAccount.Agent.RaiseEvent(ECentralDataStoreEvents.DeviceIsDeactivated.ToString(), this, new Torritix.Client.Framework.Common.EventManagerArgs(null) { Tag = "DeviceDeactivated" });

@@ -231,7 +231,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
 
                 //Verify the signature & return result
                 var rsaFormatter = new RSAPKCS1SignatureDeformatter(rsa);
-                rsaFormatter.SetHashAlgorithm("SHA256");
+                rsaFormatter.SetHashAlgorithm(JwtConstants.SecureHashAlgorithm);
                 // The third segment is decoded through the certificate parser, so it must accept
                 // the base64url form that JWT signatures use.
                 if (rsaFormatter.VerifySignature(sha256Data, _certificateParser.GetByteArrayFromBase64String(jwtSplitArray[2])))
