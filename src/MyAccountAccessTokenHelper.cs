@@ -81,15 +81,15 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                     else
                     {
                         _logger.Debug("Token is not valid, going for renew tokens");
-                        MyAccountResponse accessToken = RenewAccessToken(tokenDetails.RefereshToken);
+                        MyAccountResponse renewedTokens = RenewAccessToken(tokenDetails.RefereshToken);
                         // All three tokens must come back before anything is saved. If any is
                         // missing, the stored tokens are left as they were and an empty string is
                         // returned.
-                        if (accessToken.AccessToken != null && accessToken.IdToken != null && accessToken.RefreshToken != null)
+                        if (renewedTokens.AccessToken != null && renewedTokens.IdToken != null && renewedTokens.RefreshToken != null)
                         {
                             _logger.Debug("Saving the renewed tokens");
                             // Save the refreshed token in central data store.
-                            return SaveTokenResponse(accessToken);
+                            return SaveTokenResponse(renewedTokens);
                         }
                     }
                 }

@@ -47,9 +47,9 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                     // The upper bound is exclusive, so for an array of 3 keys the index is 0, 1 or
                     // 2, chosen with a cryptographically secure generator; an empty array makes
                     // GetInt32 throw ArgumentException because the range would be empty.
-                    int randomSatdProdKeyGenerator = RandomNumberGenerator.GetInt32(0,
+                    int randomSatdProdKeyIndex = RandomNumberGenerator.GetInt32(0,
                     TorritixServerAccessProvider.Instance.PRODSatdTorritixGatewayEApiKey.Length);
-                    return TorritixServerAccessProvider.Instance.PRODSatdTorritixGatewayEApiKey[randomSatdProdKeyGenerator];
+                    return TorritixServerAccessProvider.Instance.PRODSatdTorritixGatewayEApiKey[randomSatdProdKeyIndex];
                 default:
                     return TorritixServerAccessProvider.Instance.SITSatdTorritixGatewayEApiKey;
             }

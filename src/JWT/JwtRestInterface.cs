@@ -102,11 +102,11 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
 
                 //Headers required for server to redirect APIs to affinity server.
                 var installDetails = CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                var sct = CentralDataStore.GetSubClientTypeAsync().GetAsyncResult();
+                var subClientType = CentralDataStore.GetSubClientTypeAsync().GetAsyncResult();
                 var commonReqHeaders = new Dictionary<string, string>
                 {
                     { "ClientVersion", installDetails.Version },
-                    { "SubClientType", sct.ToString() },
+                    { "SubClientType", subClientType.ToString() },
                     { "DeviceID", serviceTag}
                 };
 
