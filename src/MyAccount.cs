@@ -335,7 +335,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
                 // The lock keeps concurrent callers from fetching or creating tokens at the same
                 // time; an await is not allowed inside a lock, so the result is taken
                 // synchronously.
-                return Task.FromResult(_accessTokenHelper.GetAccessToken()).GetAwaiter().GetResult();
+                return _accessTokenHelper.GetAccessToken();
             }
         }
 

@@ -393,8 +393,7 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount
             rng.GetBytes(bytes);
             // 32 random bytes become 43 base64url characters: padding removed, '+' replaced with
             // '-', '/' replaced with '_'.
-            var nonce = Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            return nonce;
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
     }
 }

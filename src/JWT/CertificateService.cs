@@ -131,8 +131,8 @@ namespace Torritix.SupportAssist.Client.Plugin.MyAccount.JWT
                 var requestHeaders = new Dictionary<string, string>
                 {
                     { "ntpValue" , $"{ntpValue}" },
-                    { "authToken" , $"{"SGN " + signedAuthToken}" },
-                    { "authMsg" , $"{authMsg}" },
+                    { "authToken" , "SGN " + signedAuthToken },
+                    { "authMsg" , authMsg },
                     { "apikey" , $"{apiKey}" }
                 };
 
